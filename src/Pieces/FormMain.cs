@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using zxing;
 using Ini;
 using Platform.Common.CommandLine;
 using Hotwire.Unit.Library;
@@ -459,6 +458,7 @@ namespace Pieces
                 catch (Exception Ex)
                 {
                     Global.LogException("BESLogin", Ex);
+                    _MC = null;
                 }
             }
             else
@@ -660,6 +660,8 @@ namespace Pieces
             // clean.txt is written to the current directory, and its name is in the keep list
             // above.
             TextWriter tw = new StreamWriter("clean.txt");
+            // On a first run the edition root is not there yet, and scanning it would throw.
+            IO.Directory.CreateDirectory(localEditionRoot);
             CleanFolder(delete, localEditionRoot, "", names, tw);
             tw.Close();
 
@@ -719,7 +721,7 @@ namespace Pieces
             StopProcess("Paylink");
 
             /// CHECK VARS 
-            Hotwire.Unit.Library.Paths paths = new Hotwire.Unit.Library.Paths();
+            Platform.Common.Paths paths = new Platform.Common.Paths();
             paths.Init(System.Windows.Forms.Application.ExecutablePath, null, "", "VARS", "HW1-BBM");
             Global.LogMessage("paths.bbmRoot: " + paths.BbmRoot);
             Global.LogMessage("paths.varsRoot: " + paths.VarsRoot);
@@ -771,6 +773,7 @@ namespace Pieces
                 edd.LoadFromFile(IO.Path.GetFullPath(catalog));
                 edd.RemoteRepositoryRoot = IO.Path.Combine(bitsRoot, edd.LocalRepositoryRoot);
                 edd.LocalEditionRoot = IO.Path.Combine(localFolder, edd.LocalEditionRoot);
+                _LocalEditionRoot = edd.LocalEditionRoot;
 
                 // edition.ecd must exist next to edition.edd. Otherwise the run records an error
                 // and does nothing else.
@@ -889,6 +892,7 @@ namespace Pieces
                     _AutoExit = bool.Parse(System.Configuration.ConfigurationSettings.AppSettings.Get("AutoExit"));
                 }
                 catch { }
+                _BESURL = System.Configuration.ConfigurationSettings.AppSettings.Get("BESURL") ?? _BESURL;
                 if (_KioskMode == true)
                 {
                     this.FormBorderStyle = FormBorderStyle.None;

@@ -5,6 +5,35 @@ namespace Platform.Common
 {
     public class Paths
     {
+        public string BbmRoot;
+        public string VarsRoot;
+        public string BitsRoot;
+
+        /// <summary>
+        /// Sets the roots for this unit. BbmRoot is the root folder of the ready drive labelled
+        /// bbmLabel, or null when there is none.
+        /// </summary>
+        public void Init(string exePath, string unitID, string unused, string varsLabel, string bbmLabel)
+        {
+            VarsRoot = GetVarsRoot(exePath, unitID);
+            BitsRoot = GetBitsRoot(exePath);
+            BbmRoot = null;
+            foreach (DriveInfo d in DriveInfo.GetDrives())
+            {
+                try
+                {
+                    if (d.IsReady && d.VolumeLabel == bbmLabel)
+                    {
+                        BbmRoot = d.RootDirectory.ToString();
+                        break;
+                    }
+                }
+                catch
+                {
+                }
+            }
+        }
+
         public static string GetVarsRoot(string exePath, string unitID)
         {
             string vars = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Hotwire\\" + unitID);
