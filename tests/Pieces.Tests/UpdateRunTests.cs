@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -116,6 +119,40 @@ namespace Pieces.Tests
                         pieces.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void Sign_in_and_heartbeats_reach_the_back_end()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OpenHubWS.exe") + "\" " + port);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            List<string> calls = new List<string>();
+            using (Unit unit = new Unit())
+            using (Process backEnd = Process.Start(info))
+            {
+                try
+                {
+                    ManualResetEvent listening = new ManualResetEvent(false);
+                    backEnd.OutputDataReceived += (sender, e) => { lock (calls) calls.Add(e.Data); listening.Set(); };
+                    backEnd.BeginOutputReadLine();
+                    Assert.True(listening.WaitOne(30000));
+
+                    Assert.Equal(0, unit.Update("-jobid 42", "http://127.0.0.1:" + port + "/OpenHubWS/UIF.asmx"));
+                }
+                finally
+                {
+                    backEnd.Kill();
+                    backEnd.WaitForExit();
+                }
+            }
+            Assert.Equal("SignIn unitID=HW1-0", calls[1]);
+            Assert.Contains("<JobID>42</JobID><State>1</State><StatusCode>0</StatusCode><StatusInfo>Processing</StatusInfo>", calls[2]);
+            Assert.Contains("<JobID>42</JobID><State>2</State><StatusCode>0</StatusCode><StatusInfo>Complete</StatusInfo>", calls[3]);
         }
 
         private static string Xdotool(string arguments)
