@@ -18,7 +18,7 @@ namespace Pieces.Tests
 
         public RulesTests()
         {
-            Directory.CreateDirectory(Path.Combine(_Root, "repo", "sub"));
+            Directory.CreateDirectory(Path.Combine(_Root, "repo"));
             Directory.CreateDirectory(Path.Combine(_Root, "edition"));
             Global.LogFileName = Path.Combine(Path.GetTempPath(), "pieces-rules.log");
             _Form = new FormMain();
@@ -40,10 +40,9 @@ namespace Pieces.Tests
             return typeof(FormMain).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_Form);
         }
 
-        private string Repo(string name, string text)
+        private void Repo(string name, string text)
         {
             File.WriteAllText(Path.Combine(_Root, "repo", name), text);
-            return Path.Combine(_Root, "repo", name);
         }
 
         private string Local(string name, string text, DateTime time)
