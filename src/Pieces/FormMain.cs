@@ -227,6 +227,11 @@ namespace Pieces
                         returnCode = -1;
                     }
                 }
+                if ((_Closing == true) && (stream.EndOfStream == false))
+                {
+                    AddError("Synchronization stopped by closing");
+                    returnCode = -1;
+                }
                 stream.Close();
             }
             catch (Exception Ex)
@@ -326,8 +331,8 @@ namespace Pieces
         }
         /// <summary>
         /// Each child of OpenHubPlatform/Configuration is handled on its own. A missing attribute
-        /// throws inside the per-node catch, which logs it and goes on to the next node without
-        /// adding to _Errors.
+        /// or a failed write throws inside the per-node catch, which logs it, adds to _Errors and
+        /// goes on to the next node.
         /// </summary>
         private void ApplyConfiguration(Hotwire.Unit.Library.Edd edd)
         {
@@ -410,6 +415,7 @@ namespace Pieces
                     catch (Exception Ex)
                     {
                         Global.LogException("ApplyConfiguration", Ex);
+                        AddError(Ex.Message);
                     }
                 }
             }
@@ -454,6 +460,8 @@ namespace Pieces
                             success = true;
                         }
                     }
+                    if (success == false)
+                        _MC = null;
                 }
                 catch (Exception Ex)
                 {
@@ -661,9 +669,15 @@ namespace Pieces
             // above.
             TextWriter tw = new StreamWriter("clean.txt");
             // On a first run the edition root is not there yet, and scanning it would throw.
-            IO.Directory.CreateDirectory(localEditionRoot);
-            CleanFolder(delete, localEditionRoot, "", names, tw);
-            tw.Close();
+            try
+            {
+                IO.Directory.CreateDirectory(localEditionRoot);
+                CleanFolder(delete, localEditionRoot, "", names, tw);
+            }
+            finally
+            {
+                tw.Close();
+            }
 
             return result;
         }
@@ -768,63 +782,72 @@ namespace Pieces
             /// LOAD CATALOG
             if (_Errors == 0)
             {
-                string localFolder = Environment.CurrentDirectory;
-                Hotwire.Unit.Library.Edd edd = new Hotwire.Unit.Library.Edd();
-                edd.LoadFromFile(IO.Path.GetFullPath(catalog));
-                edd.RemoteRepositoryRoot = IO.Path.Combine(bitsRoot, edd.LocalRepositoryRoot);
-                edd.LocalEditionRoot = IO.Path.Combine(localFolder, edd.LocalEditionRoot);
-                _LocalEditionRoot = edd.LocalEditionRoot;
-
-                // edition.ecd must exist next to edition.edd. Otherwise the run records an error
-                // and does nothing else.
-                if (IO.File.Exists(catalogCatalog))
+                try
                 {
-                    BESSetUpdateStatus(1, 0, "Processing");
-                    UpdateStatus("Updating");
-                    int result = 0;
+                    string localFolder = Environment.CurrentDirectory;
+                    Hotwire.Unit.Library.Edd edd = new Hotwire.Unit.Library.Edd();
+                    edd.LoadFromFile(IO.Path.GetFullPath(catalog));
+                    edd.RemoteRepositoryRoot = IO.Path.Combine(bitsRoot, edd.LocalRepositoryRoot);
+                    edd.LocalEditionRoot = IO.Path.Combine(localFolder, edd.LocalEditionRoot);
+                    _LocalEditionRoot = edd.LocalEditionRoot;
 
-                    string localCatalog = IO.Path.Combine(localFolder, "edition.edd");
-                    string localCatalogCatalog = IO.Path.Combine(localFolder, "edition.ecd");
-                    IO.File.Copy(catalog, localCatalog, true);
-                    IO.File.Copy(catalogCatalog, localCatalogCatalog, true);
-
-                    // A factory reset forces a clean with deletion. Any other non-null
-                    // cleanInstall value only writes the clean.txt report.
-                    if ((_FactoryReset != null) && (_FactoryReset == "yes"))
+                    // edition.ecd must exist next to edition.edd. Otherwise the run records an error
+                    // and does nothing else.
+                    if (IO.File.Exists(catalogCatalog))
                     {
-                        UpdateStatus("Factory Reset");
-                        DoFactoryReset();
-                        _CleanInstall = "yes"; // implied - no point doing this if a factory reset has cleaned it all up
+                        BESSetUpdateStatus(1, 0, "Processing");
+                        UpdateStatus("Updating");
+                        int result = 0;
+
+                        string localCatalog = IO.Path.Combine(localFolder, "edition.edd");
+                        string localCatalogCatalog = IO.Path.Combine(localFolder, "edition.ecd");
+                        IO.File.Copy(catalog, localCatalog, true);
+                        IO.File.Copy(catalogCatalog, localCatalogCatalog, true);
+
+                        // A factory reset forces a clean with deletion. Any other non-null
+                        // cleanInstall value only writes the clean.txt report.
+                        if ((_FactoryReset != null) && (_FactoryReset == "yes"))
+                        {
+                            UpdateStatus("Factory Reset");
+                            DoFactoryReset();
+                            _CleanInstall = "yes"; // implied - no point doing this if a factory reset has cleaned it all up
+                        }
+
+                        if (_CleanInstall != null)
+                        {
+                            UpdateStatus("Cleaning");
+                            if (_CleanInstall == "yes")
+                                ProcessUncatalogedFiles(true, localCatalogCatalog, edd.LocalEditionRoot); // PASS IN THE EDITION DIRECTORY
+                            else
+                                ProcessUncatalogedFiles(false, localCatalogCatalog, edd.LocalEditionRoot); // PASS IN THE EDITION DIRECTORY
+                        }
+
+                        if (_SynchronizeSoftware == true)
+                        {
+                            result = SynchronizeEdition(catalogCatalog, edd.RemoteRepositoryRoot, edd.LocalEditionRoot);
+                        }
+
+                        // Configuration and ScCode are applied only when sync did not fail. With sync
+                        // disabled, result stays 0 and they are still applied.
+                        if (result >= 0)
+                        {
+                            ApplyConfiguration(edd);
+                            if (_scCode != null)
+                                registry.SetAppSetting("ScCode", _scCode);
+                        }
                     }
-
-                    if (_CleanInstall != null)
+                    else
                     {
-                        UpdateStatus("Cleaning");
-                        if (_CleanInstall == "yes")
-                            ProcessUncatalogedFiles(true, localCatalogCatalog, edd.LocalEditionRoot); // PASS IN THE EDITION DIRECTORY
-                        else
-                            ProcessUncatalogedFiles(false, localCatalogCatalog, edd.LocalEditionRoot); // PASS IN THE EDITION DIRECTORY
-                    }
-
-                    if (_SynchronizeSoftware == true)
-                    {
-                        result = SynchronizeEdition(catalogCatalog, edd.RemoteRepositoryRoot, edd.LocalEditionRoot);
-                    }
-
-                    // Configuration and ScCode are applied only when sync did not fail. With sync
-                    // disabled, result stays 0 and they are still applied.
-                    if (result >= 0)
-                    {
-                        ApplyConfiguration(edd);
-                        if (_scCode != null)
-                            registry.SetAppSetting("ScCode", _scCode);
+                        string msg = "Catalog file not found";
+                        AddError(msg);
+                        UpdateStatus(msg);
                     }
                 }
-                else
+                catch (Exception Ex)
                 {
-                    string msg = "Catalog file not found";
-                    AddError(msg);
-                    UpdateStatus(msg);
+                    // A missing edition.edd or a failed copy ends the update with an error.
+                    Global.LogException("MainThread", Ex);
+                    AddError(Ex.Message);
                 }
             }
 

@@ -1,12 +1,15 @@
 // Stand-in for the back-end server (OpenHubWS) that commands the units: not a rebuild of it,
 // only a plain SOAP 1.1 endpoint at /OpenHubWS/UIF.asmx on 127.0.0.1 that answers SignIn and
-// Heartbeat with a methodResult of OK, so that Pieces' reports can be followed. It prints one
-// line for each call, with the unit id and, for Heartbeat, the payload. The result element holds
-// one element with methodResult and methodPayload: that inner element is the node the proxy
-// returns under Mono, and the callers read it with SelectSingleNode("/methodResult").
-// Start: mono stubs/OpenHubWS/bin/Debug/net48/OpenHubWS.exe <port>
+// Heartbeat with a methodResult of OK, so that Pieces' reports can be followed. Unit ids given
+// after the port are the only units it knows; the calls of any other unit get "ERROR Unknown
+// unit". It prints one line for each call, with the unit id and, for Heartbeat, the payload. The
+// result element holds one element with methodResult and methodPayload: that inner element is
+// the node the proxy returns under Mono, and the callers read it with
+// SelectSingleNode("/methodResult").
+// Start: mono stubs/OpenHubWS/bin/Debug/net48/OpenHubWS.exe <port> [unit id ...]
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Xml;
@@ -17,9 +20,11 @@ namespace OpenHubWS
     {
         private const string Soap = "http://schemas.xmlsoap.org/soap/envelope/";
         private const string Service = "http://tempuri.org/";
+        private static string[] _Units;
 
         static void Main(string[] args)
         {
+            _Units = args.Skip(1).ToArray();
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/OpenHubWS/");
             listener.Start();
@@ -56,10 +61,11 @@ namespace OpenHubWS
             else
                 throw new Exception("Unknown call " + call.LocalName);
 
+            string result = (_Units.Length == 0 || _Units.Contains(unitID)) ? "OK" : "ERROR Unknown unit";
             string response = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                 "<soap:Envelope xmlns:soap=\"" + Soap + "\"><soap:Body>" +
                 "<" + call.LocalName + "Response xmlns=\"" + Service + "\"><" + call.LocalName + "Result>" +
-                "<methodResponse xmlns=\"\"><methodResult>OK</methodResult><methodPayload /></methodResponse>" +
+                "<methodResponse xmlns=\"\"><methodResult>" + result + "</methodResult><methodPayload /></methodResponse>" +
                 "</" + call.LocalName + "Result></" + call.LocalName + "Response></soap:Body></soap:Envelope>";
             byte[] body = Encoding.UTF8.GetBytes(response);
             context.Response.ContentType = "text/xml; charset=utf-8";

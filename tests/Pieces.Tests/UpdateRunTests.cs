@@ -57,6 +57,12 @@ namespace Pieces.Tests
                 Assert.Contains("ERROR - Catalog file not found", unit.Log);
                 Assert.False(Directory.Exists(unit.Edition));
             }
+            using (Unit unit = new Unit())
+            {
+                File.Delete(Path.Combine(unit.Bits, "edition.edd"));
+                Assert.Equal(255, unit.Update("-jobid 7"));
+                Assert.Contains("ERROR - Could not find file", unit.Log);
+            }
         }
 
         [Fact]
@@ -124,11 +130,28 @@ namespace Pieces.Tests
         [Fact]
         public void Sign_in_and_heartbeats_reach_the_back_end()
         {
+            List<string> calls = BackEnd("");
+            Assert.Equal("SignIn unitID=HW1-0", calls[1]);
+            Assert.Contains("<JobID>42</JobID><State>1</State><StatusCode>0</StatusCode><StatusInfo>Processing</StatusInfo>", calls[2]);
+            Assert.Contains("<JobID>42</JobID><State>2</State><StatusCode>0</StatusCode><StatusInfo>Complete</StatusInfo>", calls[3]);
+
+            // A refused sign-in leaves no client, so no heartbeat follows.
+            calls = BackEnd("HW1-1");
+            Assert.Equal(2, calls.Count);
+            Assert.Equal("SignIn unitID=HW1-0", calls[1]);
+        }
+
+        /// <summary>
+        /// Runs the update with the back end's stand-in, which knows the given units, and returns
+        /// the lines it printed.
+        /// </summary>
+        private static List<string> BackEnd(string units)
+        {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OpenHubWS.exe") + "\" " + port);
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OpenHubWS.exe") + "\" " + port + " " + units);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             List<string> calls = new List<string>();
@@ -138,7 +161,7 @@ namespace Pieces.Tests
                 try
                 {
                     ManualResetEvent listening = new ManualResetEvent(false);
-                    backEnd.OutputDataReceived += (sender, e) => { lock (calls) calls.Add(e.Data); listening.Set(); };
+                    backEnd.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (calls) calls.Add(e.Data); listening.Set(); };
                     backEnd.BeginOutputReadLine();
                     Assert.True(listening.WaitOne(30000));
 
@@ -150,9 +173,7 @@ namespace Pieces.Tests
                     backEnd.WaitForExit();
                 }
             }
-            Assert.Equal("SignIn unitID=HW1-0", calls[1]);
-            Assert.Contains("<JobID>42</JobID><State>1</State><StatusCode>0</StatusCode><StatusInfo>Processing</StatusInfo>", calls[2]);
-            Assert.Contains("<JobID>42</JobID><State>2</State><StatusCode>0</StatusCode><StatusInfo>Complete</StatusInfo>", calls[3]);
+            return calls;
         }
 
         private static string Xdotool(string arguments)
