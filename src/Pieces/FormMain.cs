@@ -460,14 +460,14 @@ namespace Pieces
                             success = true;
                         }
                     }
-                    if (success == false)
-                        _MC = null;
                 }
                 catch (Exception Ex)
                 {
                     Global.LogException("BESLogin", Ex);
-                    _MC = null;
                 }
+                // A failed or refused sign-in leaves no client.
+                if (success == false)
+                    _MC = null;
             }
             else
                 success = true;
