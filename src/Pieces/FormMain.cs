@@ -379,13 +379,13 @@ namespace Pieces
 
                             AMS.Profile.Config config = new AMS.Profile.Config(filename);
                             config.GroupName = null;
-                            string notUsed = "";
-                            // If reading the current value fails, an error is recorded. notUsed
-                            // stays "" and the value is still written, unless the new value is
-                            // itself "".
+                            string currentValue = "";
+                            // If reading the current value fails, an error is recorded.
+                            // currentValue stays "" and the value is still written, unless the
+                            // new value is itself "".
                             try
                             {
-                                notUsed = config.GetValue(sectionName, settingName).ToString();
+                                currentValue = config.GetValue(sectionName, settingName).ToString();
                             }
                             catch (Exception Ex)
                             {
@@ -393,7 +393,7 @@ namespace Pieces
                                 AddError(msg);
                                 Global.LogException(msg, Ex);
                             }
-                            if (notUsed != settingValue)
+                            if (currentValue != settingValue)
                                 config.SetValue(sectionName, settingName, settingValue);
                         }
                         else if (node.Name == "FileCopy")
