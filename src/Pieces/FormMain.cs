@@ -407,8 +407,7 @@ namespace Pieces
                             // scheme. A negative result counts as an error.
                             if (DownloadFile(source, target) < 0)
                             {
-                                string s = "Failed to download " + source + "-->" + target;
-                                AddError(s);
+                                AddError("Failed to download " + source + "-->" + target);
                             }
                         }
                     }
@@ -451,7 +450,6 @@ namespace Pieces
                     if (result != null)
                     {
                         XmlNode methodResult = result.SelectSingleNode("/methodResult");
-                        XmlNode methodPayload = result.SelectSingleNode("/methodPayload");
                         // Sign-in counts as done only when the methodResult text starts with "OK".
                         // A missing node throws and is logged.
                         if (methodResult.InnerText.StartsWith("OK"))
@@ -710,8 +708,7 @@ namespace Pieces
             _ReturnCode = -1;
             UpdateStatus("Starting");
             // FIND OUR EXE ROOT
-            Assembly a = Assembly.GetExecutingAssembly();
-            _executingAssembly = a.Location;
+            _executingAssembly = Assembly.GetExecutingAssembly().Location;
             Global.LogMessage("ExecutingAssembly: " + _executingAssembly);
 
             UpdateStatus("Processing");
