@@ -56,10 +56,10 @@ namespace AMS.Profile
                 parent = Child(parent, section, create);
             if (parent == null)
                 return null;
-            foreach (XmlNode node in parent.SelectNodes("add"))
+            foreach (XmlElement node in parent.SelectNodes("add"))
             {
-                if (((XmlElement)node).GetAttribute("key") == entry)
-                    return (XmlElement)node;
+                if (node.GetAttribute("key") == entry)
+                    return node;
             }
             if (create == false)
                 return null;
