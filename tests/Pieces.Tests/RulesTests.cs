@@ -63,7 +63,7 @@ namespace Pieces.Tests
         [Fact]
         public void Sync_copies_missing_and_changed_files_and_keeps_those_within_the_time_tolerance()
         {
-            DateTime time = new DateTime(2026, 12, 1, 10, 0, 0);
+            DateTime time = Unit.CatalogTime;
             Repo("new.txt", "new");
             Repo("longer.txt", "longer");
             Repo("near.txt", "NEAR");
